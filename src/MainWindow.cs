@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -283,6 +284,8 @@ namespace BelveDor {
     private TextBlock txtPercent, txtDetail;
     private string installDir;
     private string exePath;
+    /// <summary>Full paths of the files this setup wrote, which the uninstall script deletes.</summary>
+    private readonly List<string> installedFiles = new List<string>();
 
     public MainWindow() {
       Title = "QuaviTro Live Setup";
@@ -500,6 +503,7 @@ namespace BelveDor {
                 // so the parent folder is created for each file.
                 if (!Directory.Exists(destDir)) Directory.CreateDirectory(destDir);
                 ExtractWithRetry(entry, destPath);
+                installedFiles.Add(Path.GetFullPath(destPath));
 
                 // The UI is updated only on every 10th entry and on the final one, to limit how
                 // many calls are queued to the dispatcher. Directory entries still count toward
@@ -569,6 +573,7 @@ namespace BelveDor {
           // The ",0" suffix selects the first icon resource inside the executable.
           s.IconLocation = exePath + ",0";
           s.Save();
+          installedFiles.Add(lnk);
         }
         if (startMenu) {
           string progs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
@@ -581,6 +586,7 @@ namespace BelveDor {
           s.WorkingDirectory = installDir;
           s.IconLocation = exePath + ",0";
           s.Save();
+          installedFiles.Add(lnk);
         }
       } catch (Exception ex) {
         Console.WriteLine("Shortcut creation error: " + ex.Message);
@@ -600,14 +606,46 @@ namespace BelveDor {
         using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regPath)) {
           if (key != null) {
             key.SetValue("DisplayName", "QuaviTro Live");
-            key.SetValue("DisplayVersion", "1.0.0");
+            key.SetValue("DisplayVersion", "1.0.7");
             key.SetValue("Publisher", "QuaviTro Live");
             key.SetValue("InstallLocation", installDir);
             key.SetValue("DisplayIcon", exePath);
-            key.SetValue("UninstallString", "cmd.exe /c rd /s /q \"" + installDir + "\"");
+            key.SetValue("UninstallString", "cmd.exe /c \"\"" + WriteUninstallScript(regPath) + "\"\"");
           }
         }
       } catch { }
+    }
+
+    /// <summary>
+    /// Writes a script into installDir that deletes only the files this setup wrote, then the
+    /// folders they leave empty, the uninstall entry and itself, so other files in a folder the
+    /// user chose are kept. The script is UTF-8, so paths with Thai letters survive.
+    /// </summary>
+    private string WriteUninstallScript(string regPath) {
+      Func<string, string> quote = p => "\"" + p.Replace("%", "%%") + "\"";
+      string full = Path.GetFullPath(installDir);
+      string root = full.TrimEnd('\\');
+      List<string> lines = new List<string> { "@echo off", "chcp 65001 >nul" };
+      List<string> dirs = new List<string>();
+      foreach (string file in installedFiles) {
+        lines.Add("del /f /q " + quote(file));
+        // Only folders inside installDir are removed, never those that hold the shortcuts.
+        string dir = Path.GetDirectoryName(file);
+        while (dir.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) && dir.Length > root.Length + 1 && !dirs.Contains(dir)) {
+          dirs.Add(dir);
+          dir = Path.GetDirectoryName(dir);
+        }
+      }
+      // Deeper folders are longer, so they are removed before their parents. Plain rd removes a
+      // folder only when it is empty.
+      dirs.Sort((a, b) => b.Length - a.Length);
+      foreach (string folder in dirs) lines.Add("rd " + quote(folder) + " 2>nul");
+      lines.Add("rd " + quote(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "QuaviTro Live")) + " 2>nul");
+      lines.Add("reg delete " + quote(@"HKCU\" + regPath) + " /f >nul");
+      lines.Add("del /f /q \"%~f0\" & rd " + quote(full) + " 2>nul");
+      string script = Path.Combine(full, "Uninstall QuaviTro Live.cmd");
+      File.WriteAllLines(script, lines);
+      return script;
     }
 
     /// <summary>
