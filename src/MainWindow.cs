@@ -303,8 +303,8 @@ namespace BelveDor {
 
       // The default location under LocalApplicationData\Programs is per-user, so writing there
       // does not need elevation.
-      string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-      installDir = Path.Combine(userProfile, "Programs", "QuaviTro Live");
+      string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+      installDir = Path.Combine(localAppData, "Programs", "QuaviTro Live");
 
       BuildUI();
     }
