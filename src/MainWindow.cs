@@ -295,11 +295,11 @@ namespace BelveDor {
       // AllowsTransparency requires WindowStyle.None. Together with the transparent background,
       // they let the rounded Border corners show through.
       AllowsTransparency = true;
-      Background = System.Windows.Media.Brushes.Transparent;
+      Background = Brushes.Transparent;
       ResizeMode = ResizeMode.NoResize;
       FontFamily = new FontFamily("Leelawadee UI, Segoe UI");
       // Display formatting mode keeps small text sharp on the dark background.
-      System.Windows.Media.TextOptions.SetTextFormattingMode(this, System.Windows.Media.TextFormattingMode.Display);
+      TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
 
       // The default location under LocalApplicationData\Programs is per-user, so writing there
       // does not need elevation.
@@ -552,10 +552,10 @@ namespace BelveDor {
       bool desktop = false, startMenu = false;
       // The checkbox states have to be read on the UI thread. Invoke is synchronous, so the values
       // are set before the code below uses them.
-      Dispatcher.Invoke((Action)(() => {
+      Dispatcher.Invoke(() => {
         desktop = chkDesktop.IsChecked == true;
         startMenu = chkStartMenu.IsChecked == true;
-      }));
+      });
 
       try {
         Type t = Type.GetTypeFromProgID("WScript.Shell");
