@@ -624,14 +624,14 @@ namespace BelveDor {
     private string WriteUninstallScript(string regPath) {
       Func<string, string> quote = p => "\"" + p.Replace("%", "%%") + "\"";
       string full = Path.GetFullPath(installDir);
-      string root = full.TrimEnd('\\');
+      string installRoot = full.TrimEnd('\\');
       List<string> lines = new List<string> { "@echo off", "chcp 65001 >nul" };
       List<string> dirs = new List<string>();
       foreach (string file in installedFiles) {
         lines.Add("del /f /q " + quote(file));
         // Only folders inside installDir are removed, never those that hold the shortcuts.
         string dir = Path.GetDirectoryName(file);
-        while (dir.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) && dir.Length > root.Length + 1 && !dirs.Contains(dir)) {
+        while (dir.StartsWith(installRoot + "\\", StringComparison.OrdinalIgnoreCase) && dir.Length > installRoot.Length + 1 && !dirs.Contains(dir)) {
           dirs.Add(dir);
           dir = Path.GetDirectoryName(dir);
         }
